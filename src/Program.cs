@@ -82,6 +82,7 @@ namespace RFIget
             }
             catch (Exception ex)
             { System.Console.WriteLine("     Program exception: " + ex.Message); }
+            mReader.Dispose();
 
             if (!test)
             { Thread.Sleep(500); }
@@ -181,7 +182,6 @@ namespace RFIget
             file2.Close();  //close file handle
 
             //GENERATE THE SECOND FILE HERE, THIS INDICATES THE READ-CYCLE IS COMPLETE
-            mReader.Dispose();
             // Created only after the data file is closed, so the marker never precedes the data.
             using (System.IO.StreamWriter file = System.IO.File.CreateText("C:\\pos\\RFID_GO.dat"))
             { file.Close(); }
