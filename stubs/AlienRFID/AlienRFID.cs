@@ -88,7 +88,7 @@ namespace nsAlienRFID
         {
             mClient = new TcpClient(msIP, mnPort);
             mStream = mClient.GetStream();
-            return "Connected: " + ReadUntil("Username>").Trim();
+            return "Connected: " + ReadUntil("Username>").Replace("Username>", "").Trim();
         }
 
         // True only when the reader answers with its prompt
@@ -144,7 +144,7 @@ namespace nsAlienRFID
         {
             StringBuilder sbText = new StringBuilder();
             int nByte;
-            while (!sbText.ToString().EndsWith(sEnd) && (nByte = mStream.ReadByte()) != -1)
+            while (!sbText.ToString().EndsWith(sEnd, StringComparison.Ordinal) && (nByte = mStream.ReadByte()) != -1)
             { sbText.Append((char)nByte); }
             return sbText.ToString();
         }
