@@ -43,7 +43,7 @@ namespace nsAlienRFID
     public class clsReader : IDisposable
     {
         string msIP = "";
-        int mnPort = 23;
+        int mnPort;
         TcpClient mClient;
         NetworkStream mStream;
 

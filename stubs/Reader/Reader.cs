@@ -1,5 +1,4 @@
 // Stand-in for the RFID reader device: serves the reader's text protocol on 127.0.0.1.
-// The tags given at start are in front of its antenna and in its tag list, seen once.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -7,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 
 namespace Reader
 {
@@ -35,8 +33,8 @@ namespace Reader
 
         static void Serve(NetworkStream stream)
         {
-            StreamReader reader = new StreamReader(stream, Encoding.ASCII);
-            StreamWriter writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true };
+            StreamReader reader = new StreamReader(stream);
+            StreamWriter writer = new StreamWriter(stream) { AutoFlush = true };
             writer.Write("RFID reader stand-in\r\nUsername>");
             string sUser = reader.ReadLine();
             System.Console.WriteLine(sUser);
