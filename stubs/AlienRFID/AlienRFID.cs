@@ -144,8 +144,12 @@ namespace nsAlienRFID
         {
             StringBuilder sbText = new StringBuilder();
             int nByte;
-            while (!sbText.ToString().EndsWith(sEnd, StringComparison.Ordinal) && (nByte = mStream.ReadByte()) != -1)
-            { sbText.Append((char)nByte); }
+            while ((nByte = mStream.ReadByte()) != -1)
+            {
+                sbText.Append((char)nByte);
+                if (nByte == sEnd[^1] && sbText.ToString().EndsWith(sEnd, StringComparison.Ordinal))
+                { break; }
+            }
             return sbText.ToString();
         }
     }
