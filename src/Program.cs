@@ -65,15 +65,17 @@ namespace RFIget
             }
 
             mReaderInfo = mReader.ReaderSettings;
-            GoConnect();
-            Thread.Sleep(1000);
+            if (GoConnect())
+            {
+                Thread.Sleep(1000);
 
-            // Failures in either step are swallowed so that the tag-programming step below still
-            // runs.
-            try { GetTagList(); }
-            catch (Exception e) { string es = e.Message; }
-            try { btnParseSub(); }
-            catch (Exception e) { string es = e.Message; }
+                // Failures in either step are caught so that the tag-programming step below still
+                // runs.
+                try { GetTagList(); }
+                catch (Exception e) { string es = e.Message; }
+                try { btnParseSub(); }
+                catch (Exception e) { System.Console.WriteLine(e.Message); }
+            }
 
             try
             {
@@ -92,8 +94,7 @@ namespace RFIget
         }
 
         /// <summary>
-        /// Returns false only when the ping or the login fails. Other exceptions are printed and
-        /// still return true. Main does not check the result.
+        /// Returns false when the ping, the connection or the login fails; Main then leaves the files.
         /// </summary>
         static bool GoConnect()
         {
@@ -123,7 +124,7 @@ namespace RFIget
 
             }
             catch (Exception ex)
-            { System.Console.WriteLine("Exception in btnConnect_Click(): " + ex.Message); }
+            { System.Console.WriteLine("Exception in btnConnect_Click(): " + ex.Message); return false; }
 
             return true;
         }

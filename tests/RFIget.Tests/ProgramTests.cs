@@ -90,11 +90,10 @@ namespace RFIget.Tests
         }
 
         [Fact]
-        public void NoReaderStillWritesAnEmptyListAndTheMarker()
+        public void NoReaderWritesNoFile()
         {
             Run();
-            Assert.Empty(Reads());
-            Assert.True(Go());
+            Assert.Empty(Directory.GetFiles(msDir));
         }
 
         [Fact]
