@@ -72,7 +72,7 @@ namespace RFIget
                 // Failures in either step are caught so that the tag-programming step below still
                 // runs.
                 try { GetTagList(); }
-                catch (Exception e) { string es = e.Message; }
+                catch { }
                 try { btnParseSub(); }
                 catch (Exception e) { System.Console.WriteLine(e.Message); }
             }
